@@ -326,11 +326,11 @@ namespace Brividor.SmsTrendProviderGateway
 		/// <returns>Result indicating success, with an appropriate status code.</returns>
 		public override SmsRequestResult QueryMessageStatus(string msgID)
 		{
-			List<MessageStatus> statuses = connectionWrapper.Connection.getMessageStatus(msgID);
             SmsRequestResult r = new SmsRequestResult();
 			r.msgID = msgID;
 			try
 			{
+				List<MessageStatus> statuses = connectionWrapper.Connection.getMessageStatus(msgID);
 				r.responseCode = HttpStatusCode.OK;
 				r.status = SmsRequestStatus.RequestProcessed;
 				r.response = StatusStrings[(int)statuses[0].Status];
@@ -400,6 +400,7 @@ namespace Brividor.SmsTrendProviderGateway
 		private SmsRequestResult dialog_QueryBalance(string notUsed)
 		{
 			options = optionsDialog.Options;
+			connectionWrapper.SetCredentials(options.Credentials["user"], options.Credentials["password"]);
 
 			return QueryBalance();
 		}
