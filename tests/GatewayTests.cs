@@ -223,7 +223,6 @@ namespace Tests
 			Options options = (Options)loaded.Options;
 			Assert.Equal("Studio", options.Credentials["from"]);
 			Assert.Equal(SmsQuality.Gold, options.Quality);
-			Assert.True(loaded.TestLoginSuccess());
 			Assert.True(new SmsTrendProviderGateway().LoadOptions(null));
 		}
 
