@@ -150,11 +150,12 @@ namespace SMStrend
 				if (orderId == null || !orders.TryGetValue(orderId, out order))
 					throw new SMSCRemoteException("Ordine sconosciuto: " + orderId);
 
+				MessageStatusType current = order.Item2 > DateTime.UtcNow ? MessageStatusType.SCHEDULED : MessageStatusType.SENT;
 				List<MessageStatus> statuses = new List<MessageStatus>();
 				for (int i = 0; i < order.Item1; i++)
 				{
 					MessageStatus status = new MessageStatus();
-					status.Status = order.Item2 > DateTime.UtcNow ? MessageStatusType.SCHEDULED : MessageStatusType.SENT;
+					status.Status = current;
 					statuses.Add(status);
 				}
 				return statuses;
