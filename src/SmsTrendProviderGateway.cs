@@ -107,7 +107,8 @@ namespace Brividor.SmsTrendProviderGateway
 		/// <param name="placeholders">Defined placeholders array.</param>
 		public override void InitializeService(bool loadOptions, Placeholder[] placeholders)
 		{
-			LoadOptions(null);
+			if (loadOptions)
+				LoadOptions(null);
 
 			this.placeholders = placeholders;
 
@@ -345,6 +346,11 @@ namespace Brividor.SmsTrendProviderGateway
 				r.status = SmsRequestStatus.RequestProcessedWithErrors;
 				r.response = e.Message;
 			}
+			catch (Exception e)
+			{
+				r.status = SmsRequestStatus.RequestProcessedWithErrors;
+				r.response = e.Message;
+			}
 
 			return r;
 		}
@@ -497,14 +503,22 @@ namespace Brividor.SmsTrendProviderGateway
 		/// <returns>SmsRequestResult.</returns>
 		public SmsRequestResult QueryBalance()
 		{
-			List<Credit> credits = connectionWrapper.Connection.getCredits();
             SmsRequestResult r = new SmsRequestResult();
-			r.responseCode = HttpStatusCode.OK;
-            r.status = SmsRequestStatus.RequestProcessed;
-
-			foreach (Credit c in credits)
+			try
 			{
-				r.response += c.Count + " " + c.CreditType + " - ";
+				List<Credit> credits = connectionWrapper.Connection.getCredits();
+				r.responseCode = HttpStatusCode.OK;
+				r.status = SmsRequestStatus.RequestProcessed;
+
+				foreach (Credit c in credits)
+				{
+					r.response += c.Count + " " + c.CreditType + " - ";
+				}
+			}
+			catch (Exception e)
+			{
+				r.status = SmsRequestStatus.RequestProcessedWithErrors;
+				r.response = e.Message;
 			}
 			
 			return r;

@@ -175,6 +175,7 @@ namespace Tests
 		{
 			SmsTrendProviderGateway gateway = Start(User, "vecchia");
 			string shown = null, balance = null;
+			Assert.Equal(SmsRequestStatus.RequestProcessedWithErrors, gateway.QueryBalance().status);
 
 			bool ok = ShowOptionsDialog(gateway, delegate(OptionsDialog dialog)
 			{
