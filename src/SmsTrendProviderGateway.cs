@@ -480,8 +480,7 @@ namespace Brividor.SmsTrendProviderGateway
 					reader.Close();
 			}
 
-			string user = options.Credentials["user"];
-			if (!string.IsNullOrEmpty(user))
+			if (!string.IsNullOrEmpty(options.Credentials["user"]))
 			{
 				try
 				{
